@@ -155,6 +155,7 @@ namespace SmartClipboardBRIVERIA
             ErrorHelper.VerifySucceeded(newShortcutProperties.Commit());
 
             IPersistFile newShortcutSave = (IPersistFile)newShortcut;
+            ErrorHelper.VerifySucceeded(newShortcutSave.Save(shortcutPath, true));
             LogWriter<App>.log_info("Exit", "InstallShortcut");
         }
     }

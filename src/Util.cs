@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Collections.Specialized;
 using System.Threading;
 using System.Windows;
-using CloudForPhone.SkyDrive;
 using System.IO;
 using Microsoft.Win32;
 using System.Text;

@@ -11,7 +11,6 @@ using System;
 using System.Text;
 
 using SmartClipboardBRIVERIA.OS;
-using SmartClipboardBRIVERIA.MW;
 using System.Xml;
 using System.IO;
 using System.Threading;

@@ -13,7 +13,6 @@ using System.IO;
 using System.Windows.Media.Imaging;
 using System.Text.RegularExpressions;
 using HtmlAgilityPack;
-using SmartClipboardBRIVERIA.MW;
 using System.Windows;
 
 namespace SmartClipboardBRIVERIA.Data

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using SmartClipboardBRIVERIA.Models;
 
 namespace SmartClipboardBRIVERIA.Data
 {
