@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using HtmlAgilityPack;
-using View = SmartClipboardBRIVERIA.Data.View;
+using SmartClipboardBRIVERIA.Models;
 using SmartClipboardBRIVERIA.Data;
 using SmartClipboardBRIVERIA.OS;
 using System.Windows.Forms;
@@ -816,59 +816,70 @@ namespace SmartClipboardBRIVERIA
                         }
                         if (!String.IsNullOrEmpty(text))
                         {
-                            Dictionary<string, string> updateDic = new Dictionary<string, string>();
-                            updateDic.Add(SQLiteDB.TextKeyword, text);
-                            model.TextOri = text;
-                            bool vUpdate = false;
-                            string tagStr = string.Empty;
-                            try
-                            {
-                                if (Constants.IsWebLink(text))
-                                {
-                                    string description = string.Empty;
-                                    byte[] imageBytes = StaticWebTool.GetWebImage(text, out description);
-                                    updateDic.Add(SQLiteDB.WebDescriptionKeyword, description);
-                                    vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item_contain_image(vDeviceId, vMacAddress, imageBytes, updateDic);
-                                }
-                                else if (Constants.IsHtmlStr2(text, out tagStr))
-                                {
-                                    try
-                                    {
-                                        vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item(vDeviceId, vMacAddress, updateDic);
-                                        System.Text.StringBuilder sBuilder = null;
-
-                                        if (StaticWebTool.get_html_text(tagStr, out sBuilder, 10))
-                                        {
-                                            model.HtmlDisplayText = sBuilder.ToString();
-                                        }
-                                        List<byte[]> imageInHtmlList = null;
-
-                                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, 50, 50, 20))
-                                        {
-                                            byte[] img = imageInHtmlList[0];
-                                            if (vUpdate)
-                                                vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item_with_single_image(model.DeviceUniqueID, model.MacAddress, SQLiteDB.ImageKeyword, img);
-                                        }
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        LogWriter<ClipboardItemViewModel>.log_error(ex.Message,ex.HResult,"do_update_ui_for_download");
-                                    }
-                                }
-                                else
-                                    vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item(vDeviceId, vMacAddress, updateDic);
-                            }
-                            catch (Exception ex)
-                            {
-                                LogWriter<UIHelper>.log_error(ex.Message,ex.HResult,"do_update_ui_for_download");
-                            }
-                            if (!vUpdate)
-                                return;
-                            RefreshItemByLocalDB(model);
+                            save_text_with_preview(model, text);
                         }
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// Stores an item's text, and a web link's or HTML document's preview picture with it, then
+        /// shows the stored row; a downloaded text and a copied one both come this way.
+        /// </summary>
+        internal void save_text_with_preview(ClipboardItemViewModel model, string text)
+        {
+            string vDeviceId = model.DeviceUniqueID;
+            string vMacAddress = model.MacAddress;
+            Dictionary<string, string> updateDic = new Dictionary<string, string>();
+            updateDic.Add(SQLiteDB.TextKeyword, text);
+            model.TextOri = text;
+            bool vUpdate = false;
+            string tagStr = string.Empty;
+            try
+            {
+                if (Constants.IsWebLink(text))
+                {
+                    string description = string.Empty;
+                    byte[] imageBytes = StaticWebTool.GetWebImage(text, out description);
+                    updateDic.Add(SQLiteDB.WebDescriptionKeyword, description);
+                    vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item_contain_image(vDeviceId, vMacAddress, imageBytes, updateDic);
+                }
+                else if (Constants.IsHtmlStr2(text, out tagStr))
+                {
+                    try
+                    {
+                        vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item(vDeviceId, vMacAddress, updateDic);
+                        System.Text.StringBuilder sBuilder = null;
+
+                        if (StaticWebTool.get_html_text(tagStr, out sBuilder, 10))
+                        {
+                            model.HtmlDisplayText = sBuilder.ToString();
+                        }
+                        List<byte[]> imageInHtmlList = null;
+
+                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, 50, 50, 20))
+                        {
+                            byte[] img = imageInHtmlList[0];
+                            if (vUpdate)
+                                vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item_with_single_image(model.DeviceUniqueID, model.MacAddress, SQLiteDB.ImageKeyword, img);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWriter<ClipboardItemViewModel>.log_error(ex.Message,ex.HResult,"do_update_ui_for_download");
+                    }
+                }
+                else
+                    vUpdate = DBProvider.Instance(DBProvider.DBType.SQLite).update_item(vDeviceId, vMacAddress, updateDic);
+            }
+            catch (Exception ex)
+            {
+                LogWriter<UIHelper>.log_error(ex.Message,ex.HResult,"do_update_ui_for_download");
+            }
+            if (!vUpdate)
+                return;
+            RefreshItemByLocalDB(model);
         }
 
         private void RefreshItemByLocalDB(ClipboardItemViewModel viewModel)

@@ -13,7 +13,7 @@ namespace SmartClipboardBRIVERIA {
             // The unboxing cast throws if the bound value is null or is not a Visibility.
             Visibility visibility = (Visibility) value;
             if (visibility == Visibility.Visible) {
-                BitmapImage gif = new BitmapImage(new Uri("pack://application:,,/Images/cloud operation/loading_dot.gif"));
+                BitmapImage gif = new BitmapImage(new Uri("pack://application:,,,/Images/cloud operation/loading_dot.gif"));
                 // Freezing makes the bitmap read-only, so the returned image can be used from
                 // threads other than the one that created it.
                 gif.Freeze();

@@ -13,7 +13,7 @@ namespace SmartClipboardBRIVERIA {
             // A null or non-Visibility value makes this unboxing cast throw.
             Visibility visibility = (Visibility) value;
             if (visibility == Visibility.Hidden || visibility == Visibility.Collapsed) {
-                return new Uri("pack://application:,,/Images/cloud operation/loading_dot.gif");
+                return new Uri("pack://application:,,,/Images/cloud operation/loading_dot.gif");
             } else {
                 return null;
             }

@@ -20,6 +20,7 @@ using Microsoft.Win32;
 using Microsoft.Live;
 using System.Windows.Media.Imaging;
 using SmartClipboardBRIVERIA.Data;
+using SmartClipboardBRIVERIA.Models;
 
 namespace SmartClipboardBRIVERIA.Controls
 {
@@ -458,17 +459,17 @@ namespace SmartClipboardBRIVERIA.Controls
 
         private void buttonContent_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            LogWriter<MainWindow>.log_info("enter", "ListViewItem_PreviewMouseLeftButtonDown");
+            LogWriter<MainWindowMaster>.log_info("enter", "ListViewItem_PreviewMouseLeftButtonDown");
             _startPoint = e.GetPosition(e.Source as IInputElement);
             _enterPreviewMouseLeftButtonDownDT = DateTime.Now;
-            LogWriter<MainWindow>.log_info("quit", "ListViewItem_PreviewMouseLeftButtonDown");
+            LogWriter<MainWindowMaster>.log_info("quit", "ListViewItem_PreviewMouseLeftButtonDown");
         }
 
         private void buttonContent_PreviewMouseMove(object sender, MouseEventArgs e)
         {
             if (e.LeftButton != MouseButtonState.Pressed) return;
 
-            LogWriter<MainWindow>.log_info("enter drag drop", "ListViewItem_PreviewMouseMove");
+            LogWriter<MainWindowMaster>.log_info("enter drag drop", "ListViewItem_PreviewMouseMove");
             Point point = e.GetPosition(null);
             if (Math.Abs(point.X - _startPoint.X) > SystemParameters.MinimumHorizontalDragDistance ||
                 Math.Abs(point.Y - _startPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
@@ -728,60 +729,68 @@ namespace SmartClipboardBRIVERIA.Controls
 
                 if (viewModel == null) return;
 
-                try
+                delete_item(viewModel, Util.FindParent<ClipboardViewControl>(this));
+            }
+        }
+
+        /// <summary>
+        /// Marks the item deleted, takes it out of the list and has the cloud copy removed; the
+        /// trash button and the main window's delete-checked command both use it.
+        /// </summary>
+        internal static void delete_item(ClipboardItemViewModel viewModel, ClipboardViewControl clipboardViewControl)
+        {
+            try
+            {
+                if (clipboardViewControl != null)
                 {
-                    ClipboardViewControl clipboardViewControl = Util.FindParent<ClipboardViewControl>(this);
-                    if (clipboardViewControl != null)
+                    if (clipboardViewControl.popupListViewItem.DataContext == viewModel)
                     {
-                        if (clipboardViewControl.popupListViewItem.DataContext == viewModel)
-                        {
-                            clipboardViewControl.popupListViewItem.IsOpen = false;
-                        }
-                    }
-                    
-                    bool isLocalData = string.IsNullOrEmpty(viewModel.FileID)== true;
-
-                    viewModel.DBStatus = DBStatus.DELETED;
-
-                    /* 记录操作状态到本地数据库 */
-                    Dictionary<string, string> dict = new Dictionary<string, string>();
-                    dict.Add(SQLiteDB.StatusKeyword, ((int)viewModel.DBStatus).ToString());
-                    DBProvider.Instance(DBProvider.DBType.SQLite).update_item(viewModel.DeviceUniqueID, viewModel.MacAddress, dict);
-                    Application.Current.Dispatcher.Invoke(delegate
-                    {
-                        MainWindowMaster win = ((App)Application.Current).GetRealMainWindow();
-                        if (win == null) return;
-                        win.DataSource.DataCollection.Remove(viewModel);
-                        win.DataSource.ClipboardCollectView.Refresh();
-                    });
-                    
-                    if (isLocalData)
-                    {
-                        lock (App.SendListLock)
-                        {
-                            CloudRequest request = null;
-                            if (App.SendRecordList.TryGetValue(viewModel.GetFileName(false), out request))
-                            {
-                                request.CancellationTokenSource.Cancel();
-                            }
-                        }
-                    }
-                    else
-                    {
-                        /* 进行云端同步，需要将云删除 */
-                        new Thread(new ThreadStart(delegate
-                        {
-                            if (App.CloudDataSyncAgent != null)
-                            {
-                                App.CloudDataSyncAgent.Timer_Sync(false);
-                            }
-                        })) { IsBackground = true }.Start();
+                        clipboardViewControl.popupListViewItem.IsOpen = false;
                     }
                 }
-                catch (Exception ex)
+                
+                bool isLocalData = string.IsNullOrEmpty(viewModel.FileID)== true;
+
+                viewModel.DBStatus = DBStatus.DELETED;
+
+                /* 记录操作状态到本地数据库 */
+                Dictionary<string, string> dict = new Dictionary<string, string>();
+                dict.Add(SQLiteDB.StatusKeyword, ((int)viewModel.DBStatus).ToString());
+                DBProvider.Instance(DBProvider.DBType.SQLite).update_item(viewModel.DeviceUniqueID, viewModel.MacAddress, dict);
+                Application.Current.Dispatcher.Invoke(delegate
                 {
-                    LogWriter<ClipboardItemControl3>.log_error(ex.Message, ex.HResult, "buttonTrashCan_Click");
+                    MainWindowMaster win = ((App)Application.Current).GetRealMainWindow();
+                    if (win == null) return;
+                    win.DataSource.DataCollection.Remove(viewModel);
+                    win.DataSource.ClipboardCollectView.Refresh();
+                });
+                
+                if (isLocalData)
+                {
+                    lock (App.SendListLock)
+                    {
+                        CloudRequest request = null;
+                        if (App.SendRecordList.TryGetValue(viewModel.GetFileName(false), out request))
+                        {
+                            request.CancellationTokenSource.Cancel();
+                        }
+                    }
                 }
+                else
+                {
+                    /* 进行云端同步，需要将云删除 */
+                    new Thread(new ThreadStart(delegate
+                    {
+                        if (App.CloudDataSyncAgent != null)
+                        {
+                            App.CloudDataSyncAgent.Timer_Sync(false);
+                        }
+                    })) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                LogWriter<ClipboardItemControl3>.log_error(ex.Message, ex.HResult, "buttonTrashCan_Click");
             }
         }
 
