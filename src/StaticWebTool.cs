@@ -117,7 +117,7 @@ namespace SmartClipboardBRIVERIA {
                 // relative paths without a leading slash.
                 string url_root_path = string.Empty;
                 if (OGH_Parser.get_source_url_root_path(source_url_string, out url_root_path)) {
-                    imageUrl = string.Format("{0}/{1}", url_root_path, imageUrl);
+                    imageUrl = string.Format("{0}{1}", url_root_path, imageUrl);
                 }
             }
 
