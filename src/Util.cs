@@ -227,8 +227,9 @@ namespace SmartClipboardBRIVERIA
             return result;
         }
 
+        // The constraint names no WPF type, so that Util loads where WPF does not (the tests on Linux).
         public static T FindParent<T>(FrameworkElement element)
-            where T : FrameworkElement
+            where T : class
         {
             FrameworkElement parent = VisualTreeHelper.GetParent(element) as FrameworkElement;
             while (parent != null)
