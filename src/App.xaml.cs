@@ -107,8 +107,14 @@ namespace SmartClipboardBRIVERIA
                 };
                 proxy.InitializedCompleted = (sender, succeeded) =>
                 {
-                    if (succeeded)
-                        Dispatcher.BeginInvoke(new Action(() => _mainWindow.show_used_space()));
+                    if (!succeeded)
+                        return;
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        // Items bound before the proxy was ready asked for no upload or download: bind them again.
+                        _mainWindow.load_items();
+                        _mainWindow.show_used_space();
+                    }));
                 };
                 proxy.SyncDownNotifyEvent = (deviceUniqueID, macAddress) => Dispatcher.BeginInvoke(new Action(() => _mainWindow.put_item(deviceUniqueID, macAddress)));
                 proxy.LocalItemNotFoundOnCloudEvent = (deviceUniqueID, macAddress) => Dispatcher.BeginInvoke(new Action(() => _mainWindow.remove_item(deviceUniqueID, macAddress)));

@@ -119,7 +119,7 @@ namespace Microsoft.Live
             _root = Environment.GetEnvironmentVariable("LIVE_STUB_FOLDER");
             if (string.IsNullOrEmpty(_root))
                 _root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveStub", "OneDrive");
-            _root = Path.GetFullPath(_root);
+            _root = Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar);
             Directory.CreateDirectory(_root);
         }
 
