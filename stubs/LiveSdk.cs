@@ -111,6 +111,8 @@ namespace Microsoft.Live
         private const string FolderPrefix = "folder.";
         private const string FilePrefix = "file.";
         private const string DescriptionFolder = ".descriptions";
+        /// <summary>The service's time form, UTC with "+0000", to the tick.</summary>
+        private const string TimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fffffff'+0000'";
         private readonly string _root;
 
         public LiveConnectClient(LiveConnectSession session)
@@ -343,8 +345,8 @@ namespace Microsoft.Live
             result["size"] = isFolder ? 0L : ((FileInfo)info).Length;
             string descriptionFile = description_path(result);
             result["description"] = File.Exists(descriptionFile) ? File.ReadAllText(descriptionFile) : string.Empty;
-            result["created_time"] = info.CreationTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'+0000'", CultureInfo.InvariantCulture);
-            result["updated_time"] = info.LastWriteTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'+0000'", CultureInfo.InvariantCulture);
+            result["created_time"] = info.CreationTimeUtc.ToString(TimeFormat, CultureInfo.InvariantCulture);
+            result["updated_time"] = info.LastWriteTimeUtc.ToString(TimeFormat, CultureInfo.InvariantCulture);
             return result;
         }
 
