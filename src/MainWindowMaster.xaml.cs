@@ -135,6 +135,9 @@ namespace SmartClipboardBRIVERIA
             foreach (ClipboardItemViewModel old in DataSource.DataCollection)
                 old.Dispose();
             DataSource.DataCollection.Clear();
+            // The checked items are replaced by the reload and lose their check marks.
+            App.GlobalDeleteList.Clear();
+            App.GlobalDeleteCountChangeNotify(App.GlobalDeleteList, 0);
             List<ClipboardItemViewModel> items;
             if (DBProvider.Instance(DBProvider.DBType.SQLite).get_item_with_count(Constants.DefaultCacheCount, 0, out items))
             {
@@ -218,8 +221,8 @@ namespace SmartClipboardBRIVERIA
             try
             {
                 string text = null;
-                if (Clipboard.ContainsData(Constants.CLIP_BOARD_HTMLFormat))
-                    text = Clipboard.GetData(Constants.CLIP_BOARD_HTMLFormat) as string;
+                if (Clipboard.ContainsData(DataFormats.Html))
+                    text = Clipboard.GetData(DataFormats.Html) as string;
                 if (string.IsNullOrEmpty(text) && Clipboard.ContainsText())
                     text = Clipboard.GetText();
                 if (!string.IsNullOrEmpty(text))
@@ -250,10 +253,27 @@ namespace SmartClipboardBRIVERIA
             item.DBID = DBProvider.Instance(DBProvider.DBType.SQLite).insert(text, sourceUrl, item.DeviceUniqueID, item.MacAddress, (int)DBStatus.NON_UPLOADED, string.Empty, item.CreatedTicks, item.UpdatedTicks);
             if (item.DBID < 0)
                 return;
-            save_text_to_App_folder(item.DeviceUniqueID, text);
             if (item.IsWebLink || item.IsHtmlDocument)
-                new Thread(() => App.UIHelper.save_text_with_preview(item, text)) { IsBackground = true }.Start();
+                new Thread(() => upload_after_preview(item, text)) { IsBackground = true }.Start();
+            else
+                save_text_to_App_folder(item.DeviceUniqueID, text);
             show_new_item(item);
+        }
+
+        /// <summary>
+        /// Stores a web link's or HTML document's preview, which puts a fresh row in the list, and
+        /// only then writes the upload file and asks for the upload for the row the list holds now.
+        /// </summary>
+        private void upload_after_preview(ClipboardItemViewModel item, string text)
+        {
+            App.UIHelper.save_text_with_preview(item, text);
+            save_text_to_App_folder(item.DeviceUniqueID, text);
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                ClipboardItemViewModel current = find_item(item.DeviceUniqueID, item.MacAddress);
+                if (current != null)
+                    App.UIHelper.CreateRequest(current);
+            }));
         }
 
         private void add_image_item(BitmapFrame image)
@@ -306,11 +326,16 @@ namespace SmartClipboardBRIVERIA
             DataSource.ClipboardCollectView.Refresh();
         }
 
-        /// <summary>Deletes every checked item the way its trash button deletes one.</summary>
+        /// <summary>Deletes every checked item that is still listed the way its trash button deletes one.</summary>
         private void buttonDeleteChecked_Click(object sender, RoutedEventArgs e)
         {
-            foreach (ClipboardItemViewModel item in App.GlobalDeleteList.Values.ToList())
-                ClipboardItemControl3.delete_item(item, clipboardViewControl);
+            foreach (ClipboardItemViewModel checkedItem in App.GlobalDeleteList.Values.ToList())
+            {
+                // The list may hold a fresher copy of the checked item, put there by a sync or a preview.
+                ClipboardItemViewModel item = find_item(checkedItem.DeviceUniqueID, checkedItem.MacAddress);
+                if (item != null)
+                    ClipboardItemControl3.delete_item(item, clipboardViewControl);
+            }
             App.GlobalDeleteList.Clear();
             App.GlobalDeleteCountChangeNotify(App.GlobalDeleteList, App.GlobalDeleteList.Count);
         }
