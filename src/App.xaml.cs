@@ -78,12 +78,9 @@ namespace SmartClipboardBRIVERIA
         {
             if (CloudDataSyncAgent != null)
                 CloudDataSyncAgent.Dispose();
-            // The full write drops the window position that the main window saved on closing, so it is put back.
-            double left, top, height;
-            bool hasPosition = ConfigHelper.read_smartClipboard_windows_config(out left, out top, out height);
+            // The full write drops the window position, and on the first run the window could not save it on closing: write it after.
             ConfigHelper.write_smartClipboard_config(LastLogonAccount, _password, _autoLogin, _neverShowWelcome, _firstTimeLogginOneDrive, _hotKey);
-            if (hasPosition)
-                ConfigHelper.write_smartClipboard_windows_config(left, top, height);
+            ConfigHelper.write_smartClipboard_windows_config(_mainWindow.Left, _mainWindow.Top, _mainWindow.Height);
             base.OnExit(e);
         }
 
