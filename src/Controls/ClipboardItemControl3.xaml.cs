@@ -412,6 +412,7 @@ namespace SmartClipboardBRIVERIA.Controls
                     {
                         LogWriter<ClipboardItemControl3>.log_error(ex.Message, ex.HResult, "imageFavorite_Click");
                     }
+                    model.IsNotFavoriateChanging = true;
                 }
 
                 LogWriter<ClipboardItemControl3>.log_info("quit", "imageFavorite_Click");

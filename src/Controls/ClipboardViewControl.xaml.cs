@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace SmartClipboardBRIVERIA.Controls
@@ -8,6 +9,11 @@ namespace SmartClipboardBRIVERIA.Controls
         public ClipboardViewControl()
         {
             InitializeComponent();
+        }
+
+        private void buttonClosePopup_Click(object sender, RoutedEventArgs e)
+        {
+            popupListViewItem.IsOpen = false;
         }
     }
 }
