@@ -86,7 +86,7 @@ namespace Microsoft.Live
         internal LiveOperationResult(IDictionary<string, object> result)
         {
             Result = result;
-            RawResult = new JavaScriptSerializer().Serialize(result);
+            RawResult = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result);
         }
 
         /// <summary>An ExpandoObject, so it answers both the dictionary and dynamic member access.</summary>
