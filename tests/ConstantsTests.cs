@@ -60,7 +60,7 @@ public class ConstantsTests
         Assert.EndsWith("<body>x</body></html>", withHead);
 
         string withoutHead = Constants.ParseHtmlRange("<html><body>x</body></html>");
-        Assert.Equal("<html><header><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\"></header><body>x</body></html>", withoutHead);
+        Assert.Equal("<html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\"></head><body>x</body></html>", withoutHead);
 
         string withMeta = Constants.ParseHtmlRange("<html><head><meta http-equiv='content-type' content='text/html; charset=big5'></head></html>");
         Assert.Single(Regex.Matches(withMeta, "<meta"));

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using SmartClipboardBRIVERIA.Data;
@@ -205,5 +208,30 @@ public class SkyDriveItemTests
         Assert.True(new SkyDriveItem(new Dictionary<string, object> { { "type", "folder" } }).IsFolder);
         Assert.True(new SkyDriveItem(new Dictionary<string, object> { { "type", "album" } }).IsAlbum);
         Assert.Equal(0, new SkyDriveItem(new Dictionary<string, object>()).CreatedTicks);
+    }
+}
+
+public class SQLiteDBTests
+{
+    [Fact]
+    public void update_item_sets_each_column_with_the_text_in_any_place_of_the_body()
+    {
+        // The constructor needs the WPF App for its folder, so the write connection is set on a table of the same columns.
+        string connect = "Data Source=" + Path.GetTempFileName() + ";Version=3;";
+        using (SQLiteConnection connection = new SQLiteConnection(connect))
+        {
+            connection.Open();
+            new SQLiteCommand("CREATE TABLE SmartClipboard (Text Text, Description Text, UpdatedTick Text NOT NULL, DeviceUniqueID Text, MacAddress Text); INSERT INTO SmartClipboard VALUES ('old', '', '1', 'id', 'mac')", connection).ExecuteNonQuery();
+            SQLiteDB db = (SQLiteDB)RuntimeHelpers.GetUninitializedObject(typeof(SQLiteDB));
+            typeof(SQLiteDB).GetField("_dbWriteConnection", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(db, new SQLiteConnection(connect));
+
+            Assert.True(db.update_item("id", "mac", new Dictionary<string, string> { { "Description", "fav" }, { "UpdatedTick", "2" }, { "Text", "new" } }));
+
+            using (SQLiteDataReader reader = new SQLiteCommand("SELECT Text, Description, UpdatedTick FROM SmartClipboard", connection).ExecuteReader())
+            {
+                reader.Read();
+                Assert.Equal(new object[] { "new", "fav", "2" }, new[] { reader[0], reader[1], reader[2] });
+            }
+        }
     }
 }

@@ -44,6 +44,9 @@ namespace SmartClipboardBRIVERIA.Data
         private MessageQueue<RequestAvailableRequest> _resourceQueue;
         private DateTime _lastUpdateTime = DateTime.Now;
         private DateTime _lastSyncSuccessTime = DateTime.Now;
+        private DateTime _lastSyncStartTime = DateTime.Now;
+        private Thread _downloadThread;
+        private Thread _receiveThread;
         public CloudDataSyncAgent()
         {
             _timer = new System.Timers.Timer();
@@ -95,12 +98,12 @@ namespace SmartClipboardBRIVERIA.Data
                 _cloudActionQueue = new MessageQueue<CloudRequest>();
                 _cloudActionQueue.open();
                 opened = _isOpened = true;
-                Thread downloadThread = new Thread(do_cloud_action_thread);
-                downloadThread.IsBackground = true;
-                downloadThread.Start();
-                Thread receiveThread = new Thread(receive_download_request_thread);
-                receiveThread.IsBackground = true;
-                receiveThread.Start();
+                _downloadThread = new Thread(do_cloud_action_thread);
+                _downloadThread.IsBackground = true;
+                _downloadThread.Start();
+                _receiveThread = new Thread(receive_download_request_thread);
+                _receiveThread.IsBackground = true;
+                _receiveThread.Start();
             }
             catch { }
 
@@ -129,6 +132,17 @@ namespace SmartClipboardBRIVERIA.Data
                     if (_timer != null)
                     {
                         _timer.Start();
+                    }
+                    // The worker threads leave their loops while paused: start again those that have.
+                    if (_isOpened && !_downloadThread.IsAlive)
+                    {
+                        _downloadThread = new Thread(do_cloud_action_thread) { IsBackground = true };
+                        _downloadThread.Start();
+                    }
+                    if (_isOpened && !_receiveThread.IsAlive)
+                    {
+                        _receiveThread = new Thread(receive_download_request_thread) { IsBackground = true };
+                        _receiveThread.Start();
                     }
                 }
             }
@@ -306,7 +320,7 @@ namespace SmartClipboardBRIVERIA.Data
                             request.OperationState = OperationState.FAILURE;
                         }
                     }
-                    catch { }
+                    catch { throw; }
                     finally
                     {
                         if (stream != null)
@@ -575,7 +589,7 @@ namespace SmartClipboardBRIVERIA.Data
             }
 
             if ((isPeriodicity)
-                && ((_timerSyning && DateTime.Now > _lastSyncSuccessTime.AddMinutes(5)) || !_timerSyning) //轮询, 若正在轮询并且距离上次轮询超过5分钟,cancel当前轮询
+                && ((_timerSyning && DateTime.Now > _lastSyncStartTime.AddMinutes(5)) || !_timerSyning) //轮询, 若正在轮询并且距离上次轮询超过5分钟,cancel当前轮询
                 || !isPeriodicity) //非轮询
             {
                 _timeSyncCancle.Cancel();
@@ -601,7 +615,7 @@ namespace SmartClipboardBRIVERIA.Data
             }
             try
             {
-                if (isPeriodicity) { _timerSyning = true; }
+                if (isPeriodicity) { _timerSyning = true; _lastSyncStartTime = DateTime.Now; }
                 LogWriter<App>.log_info("Begin",
                     "Timer_Sync");
                 await App.SkyDriveProxy.re_sync_file_metadata(_timeSyncCancle.Token);

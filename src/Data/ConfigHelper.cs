@@ -75,10 +75,10 @@ namespace SmartClipboardBRIVERIA.Data
                     passwordEncrypted = SecurityHelper.create_encrypted_string(password);
 
                 // Booleans format as True or False, which bool.Parse in read_smartClipboard_config
-                // accepts; the account and the encrypted password are placed into the attribute
-                // text as given.
+                // accepts; the account and the hot key are escaped for the attribute text, and the
+                // encrypted password is Base64, which needs no escaping.
                 sb.AppendFormat(@"<User LastLogonMicrosoftAccount=""{0}""  AutoLogin=""{1}"" NeverShowWelcom=""{2}"" LastLogonPassword=""{3}"" FirstTimeLogginOneDrive=""{4}"" />" + "\r\n",
-                                               currentAccount,
+                                               System.Security.SecurityElement.Escape(currentAccount),
                                                autoLogin,
                                                neverShowWelcom,
                                                passwordEncrypted,
@@ -86,16 +86,16 @@ namespace SmartClipboardBRIVERIA.Data
 
                 // AppendFormat adds no line break here, so the closing tag from the next
                 // AppendLine lands on the same line, which the XML parser ignores.
-                sb.AppendFormat(@"<HotKey Ctrl=""{0}"" Alt=""{1}"" Shift=""{2}"" Key=""{3}"" />", target.IsCtrlOn, target.IsAltOn, target.IsShiftOn, target.FuncKey);
+                sb.AppendFormat(@"<HotKey Ctrl=""{0}"" Alt=""{1}"" Shift=""{2}"" Key=""{3}"" />", target.IsCtrlOn, target.IsAltOn, target.IsShiftOn, System.Security.SecurityElement.Escape(target.FuncKey));
 
                 sb.AppendLine(@"</SmartClipboardConfig>");
 
                 string MicroSoftLoginCfg = Path.Combine(App.SQLiteDBFolderPath, _smartClipboardFileName);
                 
 
-                // The delete matters because FileMode.OpenOrCreate does not truncate: writing
-                // shorter text over an existing file would leave the old tail after it. A failed
-                // delete is swallowed, and the half-second pause runs only after a successful one.
+                // FileMode.Create below truncates the file, so a failed delete, which is
+                // swallowed, leaves no old tail after shorter text. The half-second pause runs only
+                // after a successful delete.
                 if (File.Exists(MicroSoftLoginCfg))
                 {
                     try
@@ -115,7 +115,7 @@ namespace SmartClipboardBRIVERIA.Data
                 {
                     // FileShare.Read still lets other handles read the file during the write;
                     // writers in this process are already excluded by the lock.
-                    stream = new FileStream(MicroSoftLoginCfg, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                    stream = new FileStream(MicroSoftLoginCfg, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                     streamWriter = new StreamWriter(stream);
                     string sbContent = sb.ToString();
                     streamWriter.Write(sbContent);
@@ -428,6 +428,7 @@ namespace SmartClipboardBRIVERIA.Data
                     Directory.CreateDirectory(Path.GetDirectoryName(oldFileLocation));
 
                 File.AppendAllText(oldFileLocation, refreshToken);
+                bOk = true;
 
             }
 

@@ -3,7 +3,7 @@
  * stored images. The HTML helpers recognise Windows "Html Format" clipboard text by its SourceURL
  * header and read its StartHTML offset through the regex strings built here, or fall back to
  * searching for html tags. ParseHtmlRange then cuts out the html element and makes sure it has a
- * head-like element holding a UTF-8 content-type meta. The image helpers turn byte arrays into a
+ * head element holding a UTF-8 content-type meta. The image helpers turn byte arrays into a
  * frozen WPF BitmapImage or into a System.Drawing image or thumbnail. The regex patterns at the
  * end match device folder and file names built from a MAC address, an OS version and a device id.
  */
@@ -129,7 +129,7 @@ namespace SmartClipboardBRIVERIA.Data
         /// <summary>
         /// Extracts the HTML part of the text. With the clipboard header, everything from the
         /// StartHTML offset to the end of dataStr is returned. Without it, the text runs from the
-        /// first "&lt;html&gt;" through the end of the first "&lt;/html&gt;".
+        /// first "&lt;html&gt;" through the end of the first "&lt;/html&gt;" after it.
         /// </summary>
         public static bool IsHtmlStr2(string dataStr, out string htmlSource)
         {
@@ -144,11 +144,12 @@ namespace SmartClipboardBRIVERIA.Data
                 Match startStringMatch = Regex.Match(dataStr, startHTMLString);
                 Match endStringMatch = Regex.Match(dataStr, endHTMLString);
 
-                // TryParse sets an index to 0 when its header is missing or not a number.
+                // TryParse sets an index to 0 when its header is missing or not a number, and
+                // the header itself comes first, so only a positive offset is real.
                 int.TryParse(startStringMatch.Groups[startHTML_Keyword].Value, out startIndex);
                 int.TryParse(endStringMatch.Groups[endHTML_Keyword].Value, out endIndex);
 
-                if (startIndex == 1 || endIndex == -1)
+                if (startIndex <= 0 || endIndex <= 0)
                     return ok;
 
                 htmlSource = dataStr.Substring(startIndex);
@@ -158,7 +159,7 @@ namespace SmartClipboardBRIVERIA.Data
             {
                 string temp = dataStr.Trim();
                 int htmlStartIndex = temp.IndexOf(@"<html>");
-                int htmlEndIndex = temp.IndexOf(@"</html>");
+                int htmlEndIndex = temp.IndexOf(@"</html>", Math.Max(htmlStartIndex, 0));
                 if (htmlStartIndex == -1 || htmlEndIndex == -1)
                     return ok;
                 // Moves the end past the closing tag. Example: in "x<html>a</html>" the start is 1
@@ -216,14 +217,17 @@ namespace SmartClipboardBRIVERIA.Data
         /// Both sides are setWidth, so the thumbnail is always square and non-square images are
         /// stretched. The lambda is the abort callback GetThumbnailImage requires, and returning
         /// false never aborts. Null or empty bytes make BufferToImage return null, so this call
-        /// then throws.
+        /// then throws. The full-size image is disposed once the thumbnail is made.
         /// </summary>
         internal static System.Drawing.Image CreateThumbImage(Byte[] imagesBytes, int setWidth)
         {
-            return Constants.BufferToImage(imagesBytes).GetThumbnailImage(setWidth, setWidth, () =>
+            using (System.Drawing.Image image = Constants.BufferToImage(imagesBytes))
             {
-                return false;
-            }, IntPtr.Zero);
+                return image.GetThumbnailImage(setWidth, setWidth, () =>
+                {
+                    return false;
+                }, IntPtr.Zero);
+            }
         }
 
         /// <summary>
@@ -250,7 +254,8 @@ namespace SmartClipboardBRIVERIA.Data
                 //通常發生在圖片大於500KB時...
                 oMemoryStream = new MemoryStream(Buffer);
                 oMemoryStream.Position = 0;
-                oBitmap = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(oMemoryStream));
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(oMemoryStream))
+                    oBitmap = new System.Drawing.Bitmap(image);
 
             }
             catch
@@ -288,9 +293,9 @@ namespace SmartClipboardBRIVERIA.Data
 
                 if (headNode == null)
                 {
-                    // When no head exists, an element named header is created and placed first
-                    // inside html, and the meta lookup below works on it.
-                    headNode = doc.CreateElement("header");
+                    // When no head exists, a head element is created and placed first inside
+                    // html, and the meta lookup below works on it.
+                    headNode = doc.CreateElement("head");
 
                     if (htmlNode.FirstChild != null)
                         htmlNode.InsertBefore(headNode, htmlNode.FirstChild);

@@ -135,7 +135,8 @@ namespace SmartClipboardBRIVERIA.Data
         public long insert(string text, string source, string deviceUniqueID, string macAdress)
         {
             long dbID = -1;
-            var insertCommandTxt = string.Format("INSERT INTO SmartClipboard ({0}, {1},{2},{3},{4},{5}) VALUES (@userID,'txt',@text,@source,@deviceUniqueID,@macAddress)", UserIDKeyword, DataTypeKeyword, TextKeyword, SourceKeyword, DeviceUniqueIDKeyword, MacAddressKeyword);
+            var insertCommandTxt = string.Format("INSERT INTO SmartClipboard ({0}, {1},{2},{3},{4},{5},{6},{7}) VALUES (@userID,'txt',@text,@source,@deviceUniqueID,@macAddress,@createdTick,@updatedTick)", UserIDKeyword, DataTypeKeyword, TextKeyword, SourceKeyword, DeviceUniqueIDKeyword, MacAddressKeyword, CreateTickKeyword, UpdateTickKeyword);
+            var ticks = DateTime.UtcNow.Ticks.ToString();
             lock (_write_sync_root)
             {
                 try
@@ -147,6 +148,8 @@ namespace SmartClipboardBRIVERIA.Data
                     sqLiteCommand.Parameters.AddWithValue("@source", source ?? string.Empty);
                     sqLiteCommand.Parameters.AddWithValue("@deviceUniqueID", deviceUniqueID ?? string.Empty);
                     sqLiteCommand.Parameters.AddWithValue("@macAddress", macAdress ?? string.Empty);
+                    sqLiteCommand.Parameters.AddWithValue("@createdTick", ticks);
+                    sqLiteCommand.Parameters.AddWithValue("@updatedTick", ticks);
                     sqLiteCommand.ExecuteNonQuery();
                     dbID = _dbWriteConnection.LastInsertRowId;
                 }
@@ -205,7 +208,8 @@ namespace SmartClipboardBRIVERIA.Data
         public long insert(byte[] imageBytes, string source, string dataType, string deviceUniqueID, string macAddress)
         {
             long dbID = -1;
-            var insertCommandTxt = string.Format("INSERT INTO SmartClipboard ({0}, {1},{2},{3},{4},{5}) VALUES (@userID,@dataType,{6},@source,@deviceUniqueID,@macAddress)", UserIDKeyword, DataTypeKeyword, ImageKeyword, SourceKeyword, DeviceUniqueIDKeyword, MacAddressKeyword, "@img");
+            var insertCommandTxt = string.Format("INSERT INTO SmartClipboard ({0}, {1},{2},{3},{4},{5},{7},{8}) VALUES (@userID,@dataType,{6},@source,@deviceUniqueID,@macAddress,@createdTick,@updatedTick)", UserIDKeyword, DataTypeKeyword, ImageKeyword, SourceKeyword, DeviceUniqueIDKeyword, MacAddressKeyword, "@img", CreateTickKeyword, UpdateTickKeyword);
+            var ticks = DateTime.UtcNow.Ticks.ToString();
 
             lock (_write_sync_root)
             {
@@ -220,6 +224,8 @@ namespace SmartClipboardBRIVERIA.Data
                     sqLiteCommand.Parameters.AddWithValue("@source", source ?? string.Empty);
                     sqLiteCommand.Parameters.AddWithValue("@deviceUniqueID", deviceUniqueID ?? string.Empty);
                     sqLiteCommand.Parameters.AddWithValue("@macAddress", macAddress ?? string.Empty);
+                    sqLiteCommand.Parameters.AddWithValue("@createdTick", ticks);
+                    sqLiteCommand.Parameters.AddWithValue("@updatedTick", ticks);
                     sqLiteCommand.ExecuteNonQuery();
                     dbID = _dbWriteConnection.LastInsertRowId;
                 }
@@ -636,8 +642,9 @@ namespace SmartClipboardBRIVERIA.Data
                         text = "";
                         parseResult = true;
                     }
-                    catch
+                    catch (Exception inner)
                     {
+                        LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "getClipboardItemByID");
                     }
                 }
             }
@@ -771,6 +778,7 @@ namespace SmartClipboardBRIVERIA.Data
                         var index = 0;
                         var text = string.Empty;
                         var valueParameters = new List<SQLiteParameter>();
+                        var lastIndex = body.Count - (body.ContainsKey(TextKeyword) ? 2 : 1);
                         if (body.ContainsKey(TextKeyword))
                         {
                             updateDataString.AppendFormat("UPDATE SmartClipboard Set {0} = {1}{2}", TextKeyword, "@text", body.Count == 1 ? " " : ",");
@@ -785,15 +793,15 @@ namespace SmartClipboardBRIVERIA.Data
                         {
                             if (item.Key != TextKeyword)
                             {
-                                updateDataString.AppendFormat("{0} = @value{1}{2}", item.Key, index, index == body.Count - 1 ? " " : ",");
+                                updateDataString.AppendFormat("{0} = @value{1}{2}", item.Key, index, index == lastIndex ? " " : ",");
                                 valueParameters.Add(new SQLiteParameter("@value" + index, DbType.String) { Value = item.Value ?? string.Empty });
+                                index++;
                             }
-                            index++;
                         }
 
                         updateDataString.AppendFormat("WHERE {0} = @deviceUniqueID AND {1} = @macAddress", DeviceUniqueIDKeyword, MacAddressKeyword);
                         var command = new SQLiteCommand(updateDataString.ToString(), _dbWriteConnection);
-                        if (!string.IsNullOrEmpty(text))
+                        if (body.ContainsKey(TextKeyword))
                         {
                             SQLiteParameter textParameter = new SQLiteParameter("@text", DbType.String) { Value = text };
                             command.Parameters.Add(textParameter);

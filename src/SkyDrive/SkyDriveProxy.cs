@@ -132,13 +132,13 @@ namespace SmartClipboardBRIVERIA.SkyDrive
             }
         }
 
-        public void initialize()
+        public async void initialize()
         {
             this._folderIndexList.Clear();
             _folderIndexList.Add(SkyDriveProxy.RootName, new FolderSpec() { Id = SkyDriveProxy.RootID, Path = SkyDriveProxy.RootPath, Name = SkyDriveProxy.RootName });
             try
             {
-                InitializeImp(_folderIndexList[SkyDriveProxy.RootName]);
+                await InitializeImp(_folderIndexList[SkyDriveProxy.RootName]);
             }
             catch
             {
@@ -447,7 +447,7 @@ namespace SmartClipboardBRIVERIA.SkyDrive
             return res;
         }
 
-        private async void InitializeImp(FolderSpec spec)
+        private async Task InitializeImp(FolderSpec spec)
         {
             if (this._client == null)
                 return;
@@ -1130,7 +1130,7 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                     if (skyItem.IsFolder)
                     {
                         folderSpecList.Add(skyItem);
-                        var subFolderSpecList = await get_all_subFolder(skyItem.Id + "/files", skyItem.Name);
+                        var subFolderSpecList = await get_all_subFolder(skyItem.Id + "/files", skyItem.DisplayName);
                         folderSpecList.AddRange(subFolderSpecList);
                     }
                     
@@ -1283,7 +1283,7 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                         {
                             try { File.Delete(filePath); } catch { }
                         }
-                        fileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                        fileStream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                                                 
                         await operationResult.Stream.CopyToAsync(fileStream);
                     }
@@ -1298,6 +1298,10 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                     {
                         fileStream.Close();
                         fileStream = null;
+                    }
+                    if (operationResult != null && operationResult.Stream != null)
+                    {
+                        operationResult.Stream.Close();
                     }
                 }
             }            
@@ -1322,7 +1326,7 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                 {
                     FileInfo fileInfo = new FileInfo(filePath);
                     string fileName = Path.GetFileName(fileInfo.Name);
-                    stream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                    stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                     LiveOperationResult opRes = await this._client.UploadAsync(curFolder.Id, fileName, stream, Microsoft.Live.OverwriteOption.Overwrite);
 
