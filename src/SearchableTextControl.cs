@@ -179,8 +179,9 @@ namespace SmartClipboardBRIVERIA {
         protected override void OnRender(DrawingContext drawingContext) {
             TextBlock contentTextBlock = this.Template.FindName("PART_TEXT", this) as TextBlock;
 
-            // A null or empty Text returns before the TextBlock is touched.
+            // A null or empty Text empties the TextBlock and returns.
             if (String.IsNullOrEmpty(this.Text)) {
+                contentTextBlock.Text = string.Empty;
                 base.OnRender(drawingContext);
                 return;
             }
@@ -198,7 +199,7 @@ namespace SmartClipboardBRIVERIA {
             // str1 is the string to find and str2 is the copy that is searched. Indexes found in
             // str2 are applied to str3, the original text, so both are shortened by the same
             // amount to stay aligned.
-            string str1 = this.IsMatchCase ? this.SearchText : this.SearchText.ToUpper();
+            string str1 = this.IsMatchCase ? this.SearchText : this.SearchText?.ToUpper();
             string str2 = (this.IsMatchCase ? this.Text : this.Text.ToUpper());
             string str3 = this.Text;
             Run lastRun = null;
@@ -206,8 +207,8 @@ namespace SmartClipboardBRIVERIA {
             // Example: Text "abcABC", SearchText "bc", IsMatchCase false. str1 is "BC" and the
             // index is 1, giving plain "a" and highlighted "bc". The rest is "ABC" with index 1,
             // giving plain "A" and highlighted "BC". The rest is then empty and the loop stops.
-            while (!String.IsNullOrEmpty(str1) && str2.IndexOf(str1) >= 0) {
-                int index = str2.IndexOf(str1);
+            while (!String.IsNullOrEmpty(str1) && str2.IndexOf(str1, StringComparison.Ordinal) >= 0) {
+                int index = str2.IndexOf(str1, StringComparison.Ordinal);
 
                 // When a match starts at index 0, the prefix is empty and GenerateRun returns
                 // null, so no empty run is added.

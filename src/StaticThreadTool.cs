@@ -1,5 +1,5 @@
 /*
- * Blocks the calling thread until a dispatcher operation reports Completed, waiting up to one
+ * Blocks the calling thread until a dispatcher operation reports Completed or Aborted, waiting up to one
  * second per call to Wait and swallowing any exception the wait throws.
  */
 using System;
@@ -10,7 +10,7 @@ namespace SmartClipboardBRIVERIA {
         public static void WaitDispatcherOperation(DispatcherOperation operation) {
             DispatcherOperationStatus status = operation.Status;
             try {
-                while (status != DispatcherOperationStatus.Completed) {
+                while (status != DispatcherOperationStatus.Completed && status != DispatcherOperationStatus.Aborted) {
                     status = operation.Wait(TimeSpan.FromMilliseconds(1000));
                 }
             }

@@ -169,9 +169,9 @@ namespace SmartClipboardBRIVERIA
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    break;
+                    LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "HandleImage");
                 }
                 if(handleModel == null)
                     Thread.Sleep(3000);
@@ -204,7 +204,10 @@ namespace SmartClipboardBRIVERIA
                                     return;
                                 MainWindowMaster vWindow = ((App)App.Current).GetRealMainWindow();
                                 if (vWindow == null)
+                                {
+                                    _refreshAfterTime = false;
                                     return;
+                                }
 
                                 if (DateTime.Now < _lastUpdateUITime.AddMilliseconds(3000) && AnyKeyPressed())
                                 {
@@ -216,7 +219,11 @@ namespace SmartClipboardBRIVERIA
                                 _lastUpdateUITime = DateTime.Now;
                                 _refreshAfterTime = false;
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "RefreshUI");
+                                _refreshAfterTime = false;
+                            }
                         }))));
                 }
                 catch(Exception ex)
@@ -273,8 +280,10 @@ namespace SmartClipboardBRIVERIA
                 if (bytes != null)
                 {
                     using (var ms = new MemoryStream(bytes))
+                    using (Image image = Bitmap.FromStream(ms))
                     {
-                        createdBitmap = (Bitmap)Bitmap.FromStream(ms);
+                        // A copy, since an image read from a stream needs that stream for its lifetime.
+                        createdBitmap = new Bitmap(image);
                     }
                 }
             }
@@ -366,6 +375,8 @@ namespace SmartClipboardBRIVERIA
                                 tempBmp = new Bitmap(bmp);//只支援png, jpg, tiff, gif格式的file
                             MemoryStream outStream = new MemoryStream();
                             tempBmp.Save(outStream, System.Drawing.Imaging.ImageFormat.Png);
+                            tempBmp.Dispose();
+                            outStream.Seek(0, SeekOrigin.Begin);
                             imageFrame = BitmapFrame.Create(outStream);
                         }
                         else
@@ -374,6 +385,7 @@ namespace SmartClipboardBRIVERIA
                             ms2.Seek(0, SeekOrigin.Begin);
                             imageFrame = BitmapFrame.Create(ms2);
                         }
+                        bmp.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -778,8 +790,10 @@ namespace SmartClipboardBRIVERIA
                                 return;
                             RefreshItemByLocalDB(model);
                         }
-                        catch
-                        { }
+                        catch (Exception ex)
+                        {
+                            LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "do_update_ui_for_download");
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -803,8 +817,9 @@ namespace SmartClipboardBRIVERIA
                             reader = new System.IO.StreamReader(stream);
                             text = reader.ReadToEnd();
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "do_update_ui_for_download");
                         }
                         finally
                         {

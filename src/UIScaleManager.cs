@@ -39,11 +39,11 @@ namespace SmartClipboardBRIVERIA
             {
                 try
                 {
-                    return Convert.ToBoolean(System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.VirtualScreenHeight) ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
+                    return Convert.ToBoolean(System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.PrimaryScreenHeight) ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
                 }
                 catch
                 {
-                    return System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.VirtualScreenHeight ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
+                    return System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.PrimaryScreenHeight ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
                 }
             }
         }

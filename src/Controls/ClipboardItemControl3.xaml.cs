@@ -125,9 +125,9 @@ namespace SmartClipboardBRIVERIA.Controls
             }
         }
 
-        public static string GetImage(Image d)
+        public static BitmapFrame GetImage(Image d)
         {
-            return (string)d.GetValue(ImageProperty);
+            return (BitmapFrame)d.GetValue(ImageProperty);
         }
 
         public static void SetImage(Image d, BitmapFrame value)
@@ -158,13 +158,13 @@ namespace SmartClipboardBRIVERIA.Controls
 
                 if (child.Name == "imageFormat")
                 {
-                    string format = bmpFrame.Decoder.CodecInfo.MimeTypes;
-                    lb.Content = format.Substring(format.Length - 3).ToUpper() + " file";
+                    string format = bmpFrame == null ? string.Empty : bmpFrame.Decoder.CodecInfo.MimeTypes;
+                    lb.Content = bmpFrame == null ? string.Empty : format.Substring(format.Length - 3).ToUpper() + " file";
                     continue;
                 }
                 else if (child.Name == "imageWH")
                 {
-                    lb.Content = (int)bmpFrame.Width + " x " + (int)bmpFrame.Height;
+                    lb.Content = bmpFrame == null ? string.Empty : (int)bmpFrame.Width + " x " + (int)bmpFrame.Height;
                     continue;
                 }
             }
@@ -300,7 +300,8 @@ namespace SmartClipboardBRIVERIA.Controls
                 lock (App.SendListLock)
                 {
                     CloudRequest request = null;
-                    if (App.SendRecordList.TryGetValue(model.FileID, out request))
+                    // An upload is listed under its file name until the cloud gives it a file id.
+                    if (App.SendRecordList.TryGetValue(string.IsNullOrEmpty(model.FileID) ? model.GetFileName(false) : model.FileID, out request))
                     {
                         request.OperationState = OperationState.FAILURE;
                         request.CancellationTokenSource.Cancel();
@@ -461,7 +462,7 @@ namespace SmartClipboardBRIVERIA.Controls
         private void buttonContent_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             LogWriter<MainWindowMaster>.log_info("enter", "ListViewItem_PreviewMouseLeftButtonDown");
-            _startPoint = e.GetPosition(e.Source as IInputElement);
+            _startPoint = e.GetPosition(null);
             _enterPreviewMouseLeftButtonDownDT = DateTime.Now;
             LogWriter<MainWindowMaster>.log_info("quit", "ListViewItem_PreviewMouseLeftButtonDown");
         }
@@ -582,6 +583,7 @@ namespace SmartClipboardBRIVERIA.Controls
                                     dataObj = new DataObject();
 
                                     MemoryStream stream = Util.MakeMetafileStream(bmp);
+                                    bmp.Dispose();
                                     dataObj.SetData(DataFormats.EnhancedMetafile, stream);
 
                                     String name = viewModel.DataType.ToLower();
@@ -653,9 +655,9 @@ namespace SmartClipboardBRIVERIA.Controls
                 }
 
                 ListViewItem listViewItem = Util.FindParent<ListViewItem>(this);
-                if (clipboardViewControl == null)
+                if (listViewItem == null)
                 {
-                    LogWriter<ClipboardItemControl3>.log_info("control == null", "buttonContent_Click");
+                    LogWriter<ClipboardItemControl3>.log_info("item == null", "buttonContent_Click");
                     return;
                 }
 
@@ -883,7 +885,10 @@ namespace SmartClipboardBRIVERIA.Controls
                                 _itemDownloadCancelToken,
                                 _itemDownloadProgressHandler);
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            LogWriter<ClipboardItemControl3>.log_error(ex.Message, ex.HResult, "buttonDownload_Click");
+                        }
                         if (stream != null)
                         {
                             FileStream fs = null;
@@ -893,8 +898,9 @@ namespace SmartClipboardBRIVERIA.Controls
                                 stream.CopyTo(fs);
                                 fs.Flush();
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                LogWriter<ClipboardItemControl3>.log_error(ex.Message, ex.HResult, "buttonDownload_Click");
                             }
                             finally
                             {
