@@ -70,8 +70,9 @@ namespace SmartClipboardBRIVERIA {
                     } else {
                         // Without codec information, the raw downloaded bytes are returned as they
                         // are.
-                        WebClient client = new WebClient();
-                        ImageBytes = client.DownloadData(ImageLink);
+                        using (WebClient client = new WebClient()) {
+                            ImageBytes = client.DownloadData(ImageLink);
+                        }
                     }
                 }
             }
@@ -144,7 +145,7 @@ namespace SmartClipboardBRIVERIA {
                     // A retry is made only for KeepAliveFailure or ReceiveFailure without the
                     // message above. Timeout and every other status give false without a second
                     // attempt.
-                    switch (webException.Status) {
+                    switch (webException?.Status) {
                         case WebExceptionStatus.KeepAliveFailure: {
                             if (webException.InnerException != null
                                 && webException.InnerException.InnerException != null
@@ -220,7 +221,6 @@ namespace SmartClipboardBRIVERIA {
 
                 memeory_stream_source = new MemoryStream();
                 recevied_stream.CopyTo(memeory_stream_source);
-                bResult = true;
             }
             catch (WebException webException) {
                 webEx = webException;
@@ -455,13 +455,17 @@ namespace SmartClipboardBRIVERIA {
 
                     // For charset="utf-8" the index lands on the opening quote and is moved past
                     // it. For content="text/html; charset=utf-8" it already points at the 'u'.
-                    if (fromMemoryString[charsetTagIndex] == '"') {
+                    if (fromMemoryString[charsetTagIndex] == '"' || fromMemoryString[charsetTagIndex] == '\'') {
                         charsetTagIndex++;
                     }
 
-                    // The name runs up to the next space, quote or semicolon, so both forms above
+                    // The name runs up to the next space, quote, semicolon, slash or angle bracket,
+                    // or to the end of the text, so both forms above and <meta charset=utf-8>
                     // yield "utf-8".
-                    int findEndIndex = fromMemoryString.IndexOfAny(new char[] { ' ', '"', ';' }, charsetTagIndex);
+                    int findEndIndex = fromMemoryString.IndexOfAny(new char[] { ' ', '"', ';', '\'', '/', '>' }, charsetTagIndex);
+                    if (findEndIndex == -1) {
+                        findEndIndex = fromMemoryString.Length;
+                    }
                     string charsetFromToken = fromMemoryString.Substring(charsetTagIndex, findEndIndex - charsetTagIndex);
 
                     // The comparison is exact and case-sensitive, so a response charset "UTF-8"
@@ -577,8 +581,9 @@ namespace SmartClipboardBRIVERIA {
         /// <param name="htmlSourceStr">input html source</param>
         /// <param name="outputBitmapList">extracted images</param>
         /// <param name="maxOutputCount">count number for images, default 20</param>
+        /// <param name="baseAddress">the page's address, against which a relative src is read</param>
         /// <returns></returns>
-        public static bool get_valid_html_images(string htmlSourceStr, out List<byte[]> outputBitmapList, int targetWidth = 50, int targetHeigt = 50, int maxOutputCount = 20) {
+        public static bool get_valid_html_images(string htmlSourceStr, out List<byte[]> outputBitmapList, int targetWidth = 50, int targetHeigt = 50, int maxOutputCount = 20, string baseAddress = null) {
             // Downloads each img src in document order and keeps the raw bytes of images strictly
             // larger than the target in both dimensions, stopping at maxOutputCount. With the 50
             // by 50 default, a 51 by 51 image is kept, while 50 by 80 is rejected because its
@@ -610,6 +615,7 @@ namespace SmartClipboardBRIVERIA {
                         // be downloaded or decoded as an image is logged and skipped.
                         WebClient wc = new WebClient();
                         try {
+                            wc.BaseAddress = baseAddress;
                             imageBytes = wc.DownloadData(imageUrl);
 
                             using (MemoryStream memoryStream = new MemoryStream(imageBytes)) {
@@ -624,6 +630,9 @@ namespace SmartClipboardBRIVERIA {
                         catch (Exception e) {
                             LogWriter<StaticWebTool>.log_error(e.Message, e.HResult, "get_valid_html_images");
                             continue;
+                        }
+                        finally {
+                            wc.Dispose();
                         }
                         if (validWidth > targetWidth && valideHeight > targetHeigt) {
                             outputBitmapList.Add(imageBytes);

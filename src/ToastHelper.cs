@@ -45,11 +45,14 @@ namespace SmartClipboardBRIVERIA
             LogWriter<ToastHelper>.log_info("Enter", "StartWin8Toast");
             bool isWin10 = false;
             string caption = string.Empty;
-            ManagementObjectSearcher OS = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-            foreach (var osItem in OS.Get())
+            using (ManagementObjectSearcher OS = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection osItems = OS.Get())
             {
-                caption = (string)((ManagementObject)osItem)["Caption"];
-                break;
+                foreach (var osItem in osItems)
+                {
+                    caption = (string)((ManagementObject)osItem)["Caption"];
+                    break;
+                }
             }
             LogWriter<ToastHelper>.log_info("OS Caption:" + caption, "StartWin8Toast");
             isWin10 = caption.Contains("10");

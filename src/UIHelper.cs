@@ -873,7 +873,9 @@ namespace SmartClipboardBRIVERIA
                         }
                         List<byte[]> imageInHtmlList = null;
 
-                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, 50, 50, 20))
+                        string sourceUrl;
+                        Constants.IsHtmlStr(text, out sourceUrl);
+                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, 50, 50, 20, sourceUrl))
                         {
                             byte[] img = imageInHtmlList[0];
                             if (vUpdate)

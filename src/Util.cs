@@ -376,7 +376,10 @@ namespace SmartClipboardBRIVERIA
                     bfSize = totalLength,
                     bfReserved1 = 0,
                     bfReserved2 = 0,
-                    bfOffBits = fileHeaderLength + dibHeaderLength + bmi.biClrUsed * 4
+                    // A palette of 8 bits or fewer with biClrUsed 0 has all 2^biBitCount colors,
+                    // and BI_BITFIELDS (3) after a 40-byte header adds three color masks.
+                    bfOffBits = fileHeaderLength + dibHeaderLength + (bmi.biCompression == 3 && dibHeaderLength == 40 ? 12 : 0)
+                        + (bmi.biClrUsed == 0 && bmi.biBitCount <= 8 ? 1 << bmi.biBitCount : bmi.biClrUsed) * 4
                 });
                 MemoryStream memStream = new MemoryStream();
                 memStream.Write(bytesForFileHeader, 0, fileHeaderLength);
@@ -413,12 +416,14 @@ namespace SmartClipboardBRIVERIA
 
 
         static string defaultCur;
+        static string defaultIBeamCur;
         /// <summary>
         /// get default mouse pointer
         /// </summary>
         public static void getDefaultCursor()
         {
             defaultCur = Registry.GetValue(@"HKEY_CURRENT_USER\Control Panel\Cursors\", "Arrow", null) as string;
+            defaultIBeamCur = Registry.GetValue(@"HKEY_CURRENT_USER\Control Panel\Cursors\", "IBeam", null) as string;
         }
 
         public static void changeCursor()
@@ -434,7 +439,7 @@ namespace SmartClipboardBRIVERIA
             if (defaultCur == null)
                 return;
             Registry.SetValue(@"HKEY_CURRENT_USER\Control Panel\Cursors\", "Arrow", defaultCur);
-            Registry.SetValue(@"HKEY_CURRENT_USER\Control Panel\Cursors\", "IBeam", "");
+            Registry.SetValue(@"HKEY_CURRENT_USER\Control Panel\Cursors\", "IBeam", defaultIBeamCur ?? "");
 
             Win32.SystemParametersInfo(Win32.SPI_SETCURSORS, 0, null, Win32.SPIF_UPDATEINIFILE | Win32.SPIF_SENDCHANGE);
         }
@@ -446,13 +451,16 @@ namespace SmartClipboardBRIVERIA
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.google.com");
                 request.Timeout = 5000;
                 request.Credentials = CredentialCache.DefaultNetworkCredentials;
-                if (((HttpWebResponse)request.GetResponse()).StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch

@@ -21,18 +21,18 @@ public class StaticWebToolTests
         Assert.Equal(new[] { "one", "two", "three", "four" }, builder.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
     }
 
-    /// <summary>Serves a page on 127.0.0.1 whose og:image is the given value, or a page without one for null.</summary>
+    /// <summary>Serves a page on 127.0.0.1 whose og:image is the given value, or a page without one for null, after the given head text.</summary>
     private sealed class PageServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
 
-        public PageServer(string ogImage)
+        public PageServer(string ogImage, string head = "")
         {
             Address = "http://127.0.0.1:" + free_port() + "/";
             _listener.Prefixes.Add(Address);
             _listener.Start();
             string meta = ogImage == null ? string.Empty : "<meta property=\"og:image\" content=\"" + ogImage + "\">";
-            byte[] page = Encoding.UTF8.GetBytes("<html><head><meta property=\"og:description\" content=\"A page\">" + meta + "</head><body>x</body></html>");
+            byte[] page = Encoding.UTF8.GetBytes("<html><head>" + head + "<meta property=\"og:description\" content=\"A page\">" + meta + "</head><body>x</body></html>");
             new Thread(() =>
             {
                 try
@@ -77,6 +77,18 @@ public class StaticWebToolTests
             string description;
             Assert.Equal("https://images.example.com/a.png", StaticWebTool.GetWebImageLink(server.Address, out description));
             Assert.Equal("A page", description);
+        }
+    }
+
+    [Theory]
+    [InlineData("<meta charset=utf-8>")]
+    [InlineData("<meta charset='utf-8'/>")]
+    public void GetWebImageLink_reads_a_page_whose_charset_name_ends_at_the_tag(string head)
+    {
+        using (PageServer server = new PageServer("https://images.example.com/a.png", head))
+        {
+            string description;
+            Assert.Equal("https://images.example.com/a.png", StaticWebTool.GetWebImageLink(server.Address, out description));
         }
     }
 
