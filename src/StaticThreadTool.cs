@@ -1,6 +1,6 @@
 /*
- * Blocks the calling thread until a dispatcher operation reports Completed or Aborted, waiting up to one
- * second per call to Wait and swallowing any exception the wait throws.
+ * Blocks the calling thread until a dispatcher operation reports Completed or Aborted, waiting up
+ * to one second per call to Wait and swallowing any exception the wait throws.
  */
 using System;
 using System.Windows.Threading;
