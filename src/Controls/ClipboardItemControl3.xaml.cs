@@ -156,15 +156,22 @@ namespace SmartClipboardBRIVERIA.Controls
 
                 Label lb = (Label)child;
 
+                // A cleared image empties both of its labels.
+                if (bmpFrame == null && (child.Name == "imageFormat" || child.Name == "imageWH"))
+                {
+                    lb.Content = string.Empty;
+                    continue;
+                }
+
                 if (child.Name == "imageFormat")
                 {
-                    string format = bmpFrame == null ? string.Empty : bmpFrame.Decoder.CodecInfo.MimeTypes;
-                    lb.Content = bmpFrame == null ? string.Empty : format.Substring(format.Length - 3).ToUpper() + " file";
+                    string format = bmpFrame.Decoder.CodecInfo.MimeTypes;
+                    lb.Content = format.Substring(format.Length - 3).ToUpper() + " file";
                     continue;
                 }
                 else if (child.Name == "imageWH")
                 {
-                    lb.Content = bmpFrame == null ? string.Empty : (int)bmpFrame.Width + " x " + (int)bmpFrame.Height;
+                    lb.Content = (int)bmpFrame.Width + " x " + (int)bmpFrame.Height;
                     continue;
                 }
             }
