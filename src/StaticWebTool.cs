@@ -425,7 +425,8 @@ namespace SmartClipboardBRIVERIA {
 
 
 
-            Encoding encoding = System.Text.Encoding.GetEncoding(charsetFromResponse);
+            // A response without a charset is read as UTF-8 until the page declares its own.
+            Encoding encoding = string.IsNullOrEmpty(charsetFromResponse) ? Encoding.UTF8 : System.Text.Encoding.GetEncoding(charsetFromResponse);
             // The stream is rewound because the earlier copy left its position at the end.
             memoryStream.Seek(0, SeekOrigin.Begin);
 

@@ -55,7 +55,7 @@ namespace SmartClipboardBRIVERIA
                 }
             }
             LogWriter<ToastHelper>.log_info("OS Caption:" + caption, "StartWin8Toast");
-            isWin10 = caption.Contains("10");
+            isWin10 = caption.Contains("10") || caption.Contains("11");
             XmlDocument toastXml = ToastNotificationManager.GetTemplateContent(isWin10 ? Windows.UI.Notifications.ToastTemplateType.ToastImageAndText02 : Windows.UI.Notifications.ToastTemplateType.ToastText02);
             XmlNodeList txtEl = toastXml.GetElementsByTagName("text");
             for (int i = 0; i < txtEl.Length; i++)

@@ -110,10 +110,10 @@ namespace SmartClipboardBRIVERIA
             while (enXml.Contains("  "))
                 enXml = enXml.Replace("  ", " ");
             enXml = enXml.Replace("&nbsp;", " ");
-            enXml = enXml.Replace("&amp;", "&");
             enXml = enXml.Replace("&apos;", "'");
             enXml = enXml.Replace("&lt;", "<");
             enXml = enXml.Replace("&gt;", ">");
+            enXml = enXml.Replace("&amp;", "&");
             return enXml.StartsWith(" ") ? enXml.Substring(1) : enXml;
         }
 
