@@ -279,12 +279,8 @@ namespace SmartClipboardBRIVERIA
                 byte[] bytes = DBProvider.Instance(DBProvider.DBType.SQLite).getClipboardItemImageBytes(deviceUniqueID, macAddress);
                 if (bytes != null)
                 {
-                    using (var ms = new MemoryStream(bytes))
-                    using (Image image = Bitmap.FromStream(ms))
-                    {
-                        // A copy, since an image read from a stream needs that stream for its lifetime.
-                        createdBitmap = new Bitmap(image);
-                    }
+                    // BufferToImage gives a copy that does not need the stream it was read from.
+                    createdBitmap = (Bitmap)Constants.BufferToImage(bytes);
                 }
             }
             catch (Exception ex)
