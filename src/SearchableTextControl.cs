@@ -196,41 +196,41 @@ namespace SmartClipboardBRIVERIA {
 
             // Inlines are cleared first because each render rebuilds the runs from scratch.
             contentTextBlock.Inlines.Clear();
-            // str1 is the string to find and str2 is the copy that is searched. Indexes found in
-            // str2 are applied to str3, the original text, so both are shortened by the same
-            // amount to stay aligned.
-            string str1 = this.IsMatchCase ? this.SearchText : this.SearchText?.ToUpper();
-            string str2 = (this.IsMatchCase ? this.Text : this.Text.ToUpper());
-            string str3 = this.Text;
+            // findText is the string to find and searchedText is the copy that is searched. Indexes
+            // found in searchedText are applied to remainingText, the original text, so both are
+            // shortened by the same amount to stay aligned.
+            string findText = this.IsMatchCase ? this.SearchText : this.SearchText?.ToUpper();
+            string searchedText = (this.IsMatchCase ? this.Text : this.Text.ToUpper());
+            string remainingText = this.Text;
             Run lastRun = null;
 
-            // Example: Text "abcABC", SearchText "bc", IsMatchCase false. str1 is "BC" and the
+            // Example: Text "abcABC", SearchText "bc", IsMatchCase false. findText is "BC" and the
             // index is 1, giving plain "a" and highlighted "bc". The rest is "ABC" with index 1,
             // giving plain "A" and highlighted "BC". The rest is then empty and the loop stops.
-            while (!String.IsNullOrEmpty(str1) && str2.IndexOf(str1, StringComparison.Ordinal) >= 0) {
-                int index = str2.IndexOf(str1, StringComparison.Ordinal);
+            while (!String.IsNullOrEmpty(findText) && searchedText.IndexOf(findText, StringComparison.Ordinal) >= 0) {
+                int index = searchedText.IndexOf(findText, StringComparison.Ordinal);
 
                 // When a match starts at index 0, the prefix is empty and GenerateRun returns
                 // null, so no empty run is added.
-                lastRun = GenerateRun(str3.Substring(0, index), false);
+                lastRun = GenerateRun(remainingText.Substring(0, index), false);
 
                 if (lastRun != null)
                     contentTextBlock.Inlines.Add(lastRun);
 
-                lastRun = GenerateRun(str3.Substring(index, str1.Length), true);
+                lastRun = GenerateRun(remainingText.Substring(index, findText.Length), true);
 
 
                 if (lastRun != null)
                     contentTextBlock.Inlines.Add(lastRun);
 
 
-                str2 = str2.Substring(index + str1.Length);
-                str3 = str3.Substring(index + str1.Length);
+                searchedText = searchedText.Substring(index + findText.Length);
+                remainingText = remainingText.Substring(index + findText.Length);
             }
 
             // The text after the last match, or the whole text when nothing matched, becomes the
             // trailing plain run.
-            lastRun = GenerateRun(str3, false);
+            lastRun = GenerateRun(remainingText, false);
 
             if (lastRun != null)
                 contentTextBlock.Inlines.Add(lastRun);

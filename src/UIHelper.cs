@@ -317,9 +317,9 @@ namespace SmartClipboardBRIVERIA
             {
                 return "";
             }
-            int num = s.IndexOf(" ", nStart) + 1;
-            int num2 = s.IndexOf("}", num);
-            return s.Substring(num, num2 - num);
+            int dataStart = s.IndexOf(" ", nStart) + 1;
+            int dataEnd = s.IndexOf("}", dataStart);
+            return s.Substring(dataStart, dataEnd - dataStart);
         }
 
         private static byte[] ToBinary(string imageDataHex)

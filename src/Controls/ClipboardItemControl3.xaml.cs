@@ -242,7 +242,7 @@ namespace SmartClipboardBRIVERIA.Controls
 
             this.Loaded += ClipboardItemControl_Loaded;
             
-            this.DataContextChanged += ClipboardItemControl_IsVisibleChanged;
+            this.DataContextChanged += ClipboardItemControl_DataContextChanged;
 
             buttonContent.PreviewMouseDoubleClick += buttonContent_Click;
             buttonContent.PreviewMouseLeftButtonDown += buttonContent_PreviewMouseLeftButtonDown;
@@ -256,7 +256,7 @@ namespace SmartClipboardBRIVERIA.Controls
         {
         }
 
-        private void ClipboardItemControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void ClipboardItemControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             ClipboardItemViewModel model = e.NewValue as ClipboardItemViewModel;
             if (model == null) return;

@@ -419,15 +419,15 @@ namespace SmartClipboardBRIVERIA.Data
 
             lock (_sync_token_root)
             {
-                string oldFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml");;
+                string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml");;
 
-                if (File.Exists(oldFileLocation))
-                    File.Delete(oldFileLocation);
+                if (File.Exists(tokenFileLocation))
+                    File.Delete(tokenFileLocation);
 
-                if (!Directory.Exists(Path.GetDirectoryName(oldFileLocation)))
-                    Directory.CreateDirectory(Path.GetDirectoryName(oldFileLocation));
+                if (!Directory.Exists(Path.GetDirectoryName(tokenFileLocation)))
+                    Directory.CreateDirectory(Path.GetDirectoryName(tokenFileLocation));
 
-                File.AppendAllText(oldFileLocation, refreshToken);
+                File.AppendAllText(tokenFileLocation, refreshToken);
                 bOk = true;
 
             }
@@ -446,16 +446,16 @@ namespace SmartClipboardBRIVERIA.Data
             userID = string.Empty;
             refreshToken = string.Empty;
 
-            string oldFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml"); ;
+            string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml"); ;
 
             lock (_sync_token_root)
             {
-                if (!File.Exists(oldFileLocation))
+                if (!File.Exists(tokenFileLocation))
                     return bOk;
 
                 
 
-                refreshToken = File.ReadAllText(oldFileLocation);
+                refreshToken = File.ReadAllText(tokenFileLocation);
 
                 bOk = true;
             }
