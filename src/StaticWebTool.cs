@@ -149,7 +149,7 @@ namespace SmartClipboardBRIVERIA {
                         case WebExceptionStatus.KeepAliveFailure: {
                             if (webException.InnerException != null
                                 && webException.InnerException.InnerException != null
-                                && webException.InnerException.InnerException.Message.ToString().Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
+                                && webException.InnerException.InnerException.Message.Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
                             }
                             else {
                                 bTryToSSL = true;
@@ -159,7 +159,7 @@ namespace SmartClipboardBRIVERIA {
                         case WebExceptionStatus.ReceiveFailure: {
                             if (webException.InnerException != null
                                 && webException.InnerException.InnerException != null
-                                && webException.InnerException.InnerException.Message.ToString().Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
+                                && webException.InnerException.InnerException.Message.Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
                             }
                             else {
                                 bTryToSSL = true;
@@ -275,7 +275,6 @@ namespace SmartClipboardBRIVERIA {
                 request.UserAgent = "C# WPF Client";
 
                 response = request.GetResponse() as HttpWebResponse;
-                var contentType = response.ContentType;
                 charSetFromResponse = response.CharacterSet;
                 receiveStream = response.GetResponseStream();
 
@@ -347,7 +346,7 @@ namespace SmartClipboardBRIVERIA {
                     case WebExceptionStatus.KeepAliveFailure: {
                         if (webException.InnerException != null
                             && webException.InnerException.InnerException != null
-                            && webException.InnerException.InnerException.Message.ToString().Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
+                            && webException.InnerException.InnerException.Message.Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
                         }
                         else {
                             bTryToSSL = true;
@@ -357,7 +356,7 @@ namespace SmartClipboardBRIVERIA {
                     case WebExceptionStatus.ReceiveFailure: {
                         if (webException.InnerException != null
                             && webException.InnerException.InnerException != null
-                            && webException.InnerException.InnerException.Message.ToString().Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
+                            && webException.InnerException.InnerException.Message.Equals(connectionErrorMessage, StringComparison.CurrentCultureIgnoreCase)) {
                         }
                         else {
                             bTryToSSL = true;
@@ -530,7 +529,6 @@ namespace SmartClipboardBRIVERIA {
             builder = null;
             bool bResult = false;
             HtmlAgilityPack.HtmlDocument htmlDoc = new HtmlAgilityPack.HtmlDocument();
-            List<HtmlNode> nodeList = new List<HtmlNode>();
             try {
                 htmlDoc.LoadHtml(htmlSourceStr);
                 builder = new StringBuilder();

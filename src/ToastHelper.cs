@@ -50,7 +50,7 @@ namespace SmartClipboardBRIVERIA
             {
                 foreach (var osItem in osItems)
                 {
-                    caption = (string)((ManagementObject)osItem)["Caption"];
+                    caption = (string)osItem["Caption"];
                     break;
                 }
             }

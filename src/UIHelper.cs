@@ -196,7 +196,7 @@ namespace SmartClipboardBRIVERIA
                     if (App.Current == null)
                         break;
                     _refreshAfterTime = true;
-                    StaticThreadTool.WaitDispatcherOperation(App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, (Action)((() =>
+                    StaticThreadTool.WaitDispatcherOperation(App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, (Action)(() =>
                         {
                             try
                             {
@@ -224,7 +224,7 @@ namespace SmartClipboardBRIVERIA
                                 LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "RefreshUI");
                                 _refreshAfterTime = false;
                             }
-                        }))));
+                        })));
                 }
                 catch(Exception ex)
                 {
@@ -505,7 +505,7 @@ namespace SmartClipboardBRIVERIA
                 ProgressHandler = model.ProgressHandler,
                 Owner = model.DeviceUniqueID
             };
-            uploadRequest.OperationStateChangeCallback += (Action<object, OperationState>)((object outputReq, OperationState state) =>
+            uploadRequest.OperationStateChangeCallback += (object outputReq, OperationState state) =>
             {
                 try
                 {
@@ -541,8 +541,8 @@ namespace SmartClipboardBRIVERIA
                 }
                 catch
                 { }
-            });
-            uploadRequest.RequestCompleted += (Action<object, bool>)((object outputReq, bool successful) =>
+            };
+            uploadRequest.RequestCompleted += (object outputReq, bool successful) =>
             {
                 try
                 {
@@ -563,7 +563,7 @@ namespace SmartClipboardBRIVERIA
                 {
                     SmartClipboardBRIVERIA.LogWriter<UIHelper>.log_error(ex.Message,ex.HResult,"uploadRequest.RequestCompleted");
                 }
-            });
+            };
             output = uploadRequest;
             vRet = true;
             return vRet;
@@ -711,19 +711,18 @@ namespace SmartClipboardBRIVERIA
                 CancellationToken = new CancellationToken(),
                 DataType = model.DataType
             };
-            downloadRequest.OperationStateChangeCallback += (Action<object, OperationState>)((object outputReq, OperationState state) =>
+            downloadRequest.OperationStateChangeCallback += (object outputReq, OperationState state) =>
             {
                 try
                 {
-                    App vApp = (App)App.Current;
                     model.OperationState = state;
                 }
                 catch (Exception ex)
                 {
                     SmartClipboardBRIVERIA.LogWriter<UIHelper>.log_error(ex.Message, ex.HResult, "downloadRequest.OperationStateChangeCallback");
                 }
-            });
-            downloadRequest.RequestCompleted = (Action<object, bool>)((object outputReq, bool successful) =>
+            };
+            downloadRequest.RequestCompleted = (object outputReq, bool successful) =>
             {
                 try
                 {
@@ -743,7 +742,7 @@ namespace SmartClipboardBRIVERIA
                 {
                     SmartClipboardBRIVERIA.LogWriter<UIHelper>.log_error(ex.Message,ex.HResult, "downloadRequest.RequestCompleted");
                 }
-            });
+            };
             output = downloadRequest;
             vRet = true;
 

@@ -39,7 +39,7 @@ namespace SmartClipboardBRIVERIA
             {
                 try
                 {
-                    return Convert.ToBoolean(System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.PrimaryScreenHeight) ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
+                    return System.Windows.SystemParameters.PrimaryScreenWidth > System.Windows.SystemParameters.PrimaryScreenHeight ? System.Windows.SystemParameters.PrimaryScreenWidth : System.Windows.SystemParameters.PrimaryScreenHeight;
                 }
                 catch
                 {

@@ -272,7 +272,7 @@ namespace SmartClipboardBRIVERIA
                     {
                         if (info.Name == "CompatibleID")
                         {
-                            string[] values = ((string[])info.Value);
+                            string[] values = (string[])info.Value;
                             foreach (string s in values)
                             {
                                 if (values.Contains("PNP0C60"))
@@ -537,8 +537,7 @@ namespace SmartClipboardBRIVERIA
                 int size = Marshal.SizeOf(typeof(T));
                 ptr = Marshal.AllocHGlobal(size);
                 Marshal.Copy(bytes, 0, ptr, size);
-                object obj = Marshal.PtrToStructure(ptr, typeof(T));
-                return (T)obj;
+                return (T)Marshal.PtrToStructure(ptr, typeof(T));
             }
             finally
             {

@@ -879,7 +879,7 @@ namespace SmartClipboardBRIVERIA.Controls
 
                         });
                     }
-                    Properties.Settings.Default.STRING_DOWNLOAD_FOLDER = Path.GetDirectoryName(filePath); ;
+                    Properties.Settings.Default.STRING_DOWNLOAD_FOLDER = Path.GetDirectoryName(filePath);
                     Properties.Settings.Default.Save();
 
                     _itemDownloadCancelToken = new CancellationToken();

@@ -266,7 +266,7 @@ namespace SmartClipboardBRIVERIA.Data
                     }
                     else
                     {
-                        LogWriter<CloudDataSyncAgent>.log_warning(string.Format("Unkown Request!!"), "receive_download_request_thread");
+                        LogWriter<CloudDataSyncAgent>.log_warning("Unkown Request!!", "receive_download_request_thread");
                     }
                 }
                 catch (Exception ec)
@@ -320,7 +320,6 @@ namespace SmartClipboardBRIVERIA.Data
                             request.OperationState = OperationState.FAILURE;
                         }
                     }
-                    catch { throw; }
                     finally
                     {
                         if (stream != null)
@@ -630,7 +629,7 @@ namespace SmartClipboardBRIVERIA.Data
                 LogWriter<CloudDataSyncAgent>.log_error(
                     ec.Message,
                      ec.HResult,
-                    string.Format("Timer_Sync"));
+                    "Timer_Sync");
             }
             finally
             {
@@ -666,7 +665,7 @@ namespace SmartClipboardBRIVERIA.Data
                 LogWriter<App>.log_error(
                     ec.Message,
                      ec.HResult,
-                    string.Format("refresh_access_token"));
+                    "refresh_access_token");
             }
 
             if (refreshResult == null || refreshResult.Session == null)

@@ -180,8 +180,6 @@ namespace SmartClipboardBRIVERIA.Data
 
                     xmlDoc.Load(stream);
 
-                    string force = xmlDoc.DocumentElement.NamespaceURI;
-
                     // Called on the document itself, this finds the SmartClipboardConfig root
                     // element; the second call then finds or creates the Windows element under it.
                     XmlNode configRoot = CheckChildNode(xmlDoc, xmlDoc, "SmartClipboardConfig");
@@ -419,7 +417,7 @@ namespace SmartClipboardBRIVERIA.Data
 
             lock (_sync_token_root)
             {
-                string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml");;
+                string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml");
 
                 if (File.Exists(tokenFileLocation))
                     File.Delete(tokenFileLocation);
@@ -446,7 +444,7 @@ namespace SmartClipboardBRIVERIA.Data
             userID = string.Empty;
             refreshToken = string.Empty;
 
-            string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml"); ;
+            string tokenFileLocation = Path.Combine(App.SQLiteDBFolderPath, @"RefreshTokenInfo.xml");
 
             lock (_sync_token_root)
             {

@@ -242,26 +242,14 @@ namespace SmartClipboardBRIVERIA.Data
             System.Drawing.Bitmap oBitmap = null;
             MemoryStream oMemoryStream = null;
 
-            //建立副本
- 
-            byte[] data = (byte[])Buffer.Clone();
+            //注意，不要用oMemoryStream.Close()
+            //否則在回傳oBitmap時會發生錯誤
+            //通常發生在圖片大於500KB時...
+            oMemoryStream = new MemoryStream(Buffer);
+            oMemoryStream.Position = 0;
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(oMemoryStream))
+                oBitmap = new System.Drawing.Bitmap(image);
 
-            try
-            {
-
-                //注意，不要用oMemoryStream.Close()
-                //否則在回傳oBitmap時會發生錯誤
-                //通常發生在圖片大於500KB時...
-                oMemoryStream = new MemoryStream(Buffer);
-                oMemoryStream.Position = 0;
-                using (System.Drawing.Image image = System.Drawing.Image.FromStream(oMemoryStream))
-                    oBitmap = new System.Drawing.Bitmap(image);
-
-            }
-            catch
-            {
-                throw;
-            }
             return oBitmap;
         }
 

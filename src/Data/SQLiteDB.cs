@@ -542,12 +542,12 @@ namespace SmartClipboardBRIVERIA.Data
                 if (reader.Read())
                 {
                     var text = string.Empty;
-                    var img = (byte[])null;
-                    var weblinkImage = (BitmapImage)null;
+                    byte[] img = null;
+                    BitmapImage weblinkImage = null;
 
                     var imgIndexForHtml = string.Empty;
-                    var htmlPureTextImg = (byte[])null;
-                    var htmlRenderImg = (BitmapImage)null;
+                    byte[] htmlPureTextImg = null;
+                    BitmapImage htmlRenderImg = null;
                     var htmlText = string.Empty;
 
                     try
@@ -598,7 +598,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "getClipboardItemByID");
                     }
 
-                    var createTickInt = (long)0;
+                    long createTickInt = 0;
                     try
                     {
                         long.TryParse(reader[CreateTickKeyword].ToString(), out createTickInt);
@@ -608,7 +608,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "getClipboardItemByID");
                     }
 
-                    var updateTickInt = (long)0;
+                    long updateTickInt = 0;
                     try
                     {
                         long.TryParse(reader[UpdateTickKeyword].ToString(), out updateTickInt);
@@ -622,7 +622,7 @@ namespace SmartClipboardBRIVERIA.Data
                     {
                         clipboardItemModel = new ClipboardItemViewModel
                         {
-                            IsMaybeImage = img != null ? true : false,
+                            IsMaybeImage = img != null,
                             WebLinkImage = weblinkImage,
                             DBID = (long)reader[IdKeyword],
                             TextOri = text,
@@ -1080,12 +1080,12 @@ namespace SmartClipboardBRIVERIA.Data
                 while (reader.Read())
                 {
                     var content = string.Empty;
-                    var img = (byte[])null;
-                    var weblinkImage = (BitmapImage)null;
+                    byte[] img = null;
+                    BitmapImage weblinkImage = null;
 
                     var imgIndexForHtml = string.Empty;
-                    var htmlPureTextImg = (byte[])null;
-                    var htmlRenderImg = (BitmapImage)null;
+                    byte[] htmlPureTextImg = null;
+                    BitmapImage htmlRenderImg = null;
                     var htmlText = string.Empty;
 
                     try
@@ -1127,7 +1127,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "get_item_with_count");
                     }
 
-                    var createTickInt = (long)0;
+                    long createTickInt = 0;
                     try
                     {
                         long.TryParse(reader[CreateTickKeyword].ToString(), out createTickInt);
@@ -1137,7 +1137,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "get_item_with_count");
                     }
 
-                    var updateTickInt = (long)0;
+                    long updateTickInt = 0;
                     try
                     {
                         long.TryParse(reader[UpdateTickKeyword].ToString(), out updateTickInt);
@@ -1151,7 +1151,7 @@ namespace SmartClipboardBRIVERIA.Data
                     {
                         resultList.Add(new ClipboardItemViewModel
                         {
-                            IsMaybeImage = img != null ? true : false,
+                            IsMaybeImage = img != null,
                             WebLinkImage = weblinkImage,
                             DBID = (long)reader[IdKeyword],
                             TextOri = content,
@@ -1219,7 +1219,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "get_none_upload_fileName");
                     }
 
-                    var img = (byte[])null;
+                    byte[] img = null;
                     try
                     {
                         if (!reader.IsDBNull(reader.GetOrdinal(ImageKeyword)))
@@ -1232,7 +1232,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "get_none_upload_fileName");
                     }
 
-                    var createTickInt = (long)0;
+                    long createTickInt = 0;
                     try
                     {
                         long.TryParse(reader[CreateTickKeyword].ToString(), out createTickInt);
@@ -1242,7 +1242,7 @@ namespace SmartClipboardBRIVERIA.Data
                         LogWriter<SQLiteDB>.log_error(inner.Message, inner.HResult, "get_none_upload_fileName_0");
                     }
 
-                    var updateTickInt = (long)0;
+                    long updateTickInt = 0;
                     try
                     {
                         long.TryParse(reader[UpdateTickKeyword].ToString(), out updateTickInt);
@@ -1256,7 +1256,7 @@ namespace SmartClipboardBRIVERIA.Data
                     {
                         resultList.Add(new ClipboardItemViewModel
                         {
-                            IsMaybeImage = img != null ? true : false,
+                            IsMaybeImage = img != null,
                             DBID = (long)reader[IdKeyword],
                             TextOri = content,
                             Description = reader.IsDBNull(reader.GetOrdinal(DescriptionKeyword)) ? "" : (string)reader[DescriptionKeyword],

@@ -1436,9 +1436,9 @@ namespace SmartClipboardBRIVERIA.SkyDrive
 
              try
              {
-                 Double t = (Double)this._totalStorage;
+                 Double t = this._totalStorage;
                  Int64 targetStorage = this._availableStorage;
-                 Double percentage = t == 0 ? 0 : Math.Round(((Double)targetStorage/(Double)t) * 100, 2);
+                 Double percentage = t == 0 ? 0 : Math.Round(((Double)targetStorage/t) * 100, 2);
                  
                  Double ta = Math.Round(((Double)targetStorage / 1024 / 1024 / 1024), 2);
                  Double tt = Math.Round(t / 1024 / 1024 / 1024, 2);
