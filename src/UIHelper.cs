@@ -115,13 +115,13 @@ namespace SmartClipboardBRIVERIA
                             byte[] bytes = DBProvider.Instance(DBProvider.DBType.SQLite).getClipboardItemImageBytes(handleModel.DeviceUniqueID, handleModel.MacAddress);
                             if (bytes != null)
                             {
-                                BitmapImage vBmpImage = Constants.CreateBitmapImage(bytes, handleModel.IsImage ? 300 : (int)_webPreviewImageWidth);
+                                BitmapImage vBmpImage = Constants.CreateBitmapImage(bytes, handleModel.IsImage ? Constants.SMALLIMAGEWIDTH : (int)_webPreviewImageWidth);
                                 _handledImage.TryAdd(handleModel,vBmpImage);
                                 _handledImageQueue.Enqueue(handleModel);
                                 vBmpImage.Freeze();
 
                                 List<ClipboardItemViewModel> removeModelList = new List<ClipboardItemViewModel>();
-                                while (_handledImage.Count > 50)
+                                while (_handledImage.Count > Constants.CACHE_IMAGE_COUNT)
                                 {
                                     ClipboardItemViewModel temp = null;
                                     if (_handledImageQueue.TryDequeue(out temp))
@@ -310,8 +310,8 @@ namespace SmartClipboardBRIVERIA
                 int nStartHeight = s.IndexOf("pich", nStart);
                 int nEndHeight = s.IndexOf("\\", nStartHeight);
                 int.TryParse(s.Substring(nStartHeight + 4, nEndHeight - nStartHeight-4), out imageHeight);
-                imageWidth = (int)(imageWidth / 2540.0 * 96.0);
-                imageHeight = (int)(imageHeight / 2540.0 * 96.0);
+                imageWidth = (int)(imageWidth / Constants.HMM_PER_INCH * 96.0);
+                imageHeight = (int)(imageHeight / Constants.HMM_PER_INCH * 96.0);
             }
             else
             {
@@ -583,7 +583,7 @@ namespace SmartClipboardBRIVERIA
                 updateDic.Add(SQLiteDB.FileDownloadID, id);
                 if (!isDeleted)
                 {
-                    updateDic.Add(SQLiteDB.StatusKeyword, 1.ToString());
+                    updateDic.Add(SQLiteDB.StatusKeyword, ((int)DBStatus.Uploaded).ToString());
                 }
                 string fileName = model.GetFileName(false);
                 DBProvider.Instance(DBProvider.DBType.SQLite).update_item(model.DeviceUniqueID, model.MacAddress, updateDic);
@@ -870,7 +870,7 @@ namespace SmartClipboardBRIVERIA
 
                         string sourceUrl;
                         Constants.IsHtmlStr(text, out sourceUrl);
-                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, 50, 50, 20, sourceUrl))
+                        if (StaticWebTool.get_valid_html_images(tagStr, out imageInHtmlList, Constants.INT_BITMAP_MINIMIZE_WIDHT, Constants.INT_BITMAP_MINIMIZE_HEIGHT, 20, sourceUrl))
                         {
                             byte[] img = imageInHtmlList[0];
                             if (vUpdate)

@@ -87,9 +87,9 @@ namespace SmartClipboardBRIVERIA
                 Thread.Sleep(1);
                 keybd_event(67, 0, 0, UIntPtr.Zero);
                 Thread.Sleep(1);
-                keybd_event(67, 0, 2, UIntPtr.Zero);
+                keybd_event(67, 0, (uint)Win32.KEYEVENTF.KEYUP, UIntPtr.Zero);
                 Thread.Sleep(1);
-                keybd_event(162, 0, 2, UIntPtr.Zero);
+                keybd_event(162, 0, (uint)Win32.KEYEVENTF.KEYUP, UIntPtr.Zero);
                 Thread.Sleep(1);
             }
         }

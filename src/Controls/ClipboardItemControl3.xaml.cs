@@ -380,13 +380,13 @@ namespace SmartClipboardBRIVERIA.Controls
                 if (model == null) return;
 
                 string description = model.Description;
-                if (description.Contains("briveria_sc_favorite"))
+                if (description.Contains(Constants.FAVORITE_Keyword))
                 {
-                    description = description.Replace("briveria_sc_favorite", "");
+                    description = description.Replace(Constants.FAVORITE_Keyword, "");
                 }
                 else
                 {
-                    description = (model.Description + "briveria_sc_favorite");
+                    description = (model.Description + Constants.FAVORITE_Keyword);
                 }
                 model.Description = description;
                 model.IsNotFavoriateChanging = false;        

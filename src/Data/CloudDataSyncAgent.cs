@@ -38,7 +38,7 @@ namespace SmartClipboardBRIVERIA.Data
         private bool _isPause;
         private bool _isQuit;
         private bool _isOpened;
-        private int _processDownloadCount = 5;
+        private int _processDownloadCount = Constants.DefaultCloudProcessingCount;
         private CancellationTokenSource _timeSyncCancle = new CancellationTokenSource();
         private ConcurrentQueue<CloudRequest> _handlingRequest = new ConcurrentQueue<CloudRequest>();
         private MessageQueue<RequestAvailableRequest> _resourceQueue;
@@ -52,7 +52,7 @@ namespace SmartClipboardBRIVERIA.Data
             _timer = new System.Timers.Timer();
             _timer.Elapsed += _timer_Elapsed;
             _timer.Enabled = true;
-            _timer.Interval = 60 * 1000;
+            _timer.Interval = Constants.DefaultRefreshSec * 1000;
             _timer.Start();
         }
 
@@ -468,15 +468,15 @@ namespace SmartClipboardBRIVERIA.Data
                 "do_upload_action");
 
             if (Regex.IsMatch(filename,
-                "(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\\w]+)"))
+                Constants.FilePattern2))
             {
                 _timeSyncCancle.Cancel();
                 Match match = Regex.Match(filename,
-                    "(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\\w]+)");
+                    Constants.FilePattern2);
 
-                string device_name = match.Groups["DEVICE_UNIQUE_ID"].Value;
-                string mac_address = match.Groups["MAC_ADDRESS"].Value;
-                string extension_name = match.Groups["Ext"].Value;
+                string device_name = match.Groups[Constants.UUID_Keyword].Value;
+                string mac_address = match.Groups[Constants.MAC_ADDRESS_Keyword].Value;
+                string extension_name = match.Groups[Constants.EXT_Keyword].Value;
 
                 Stream fs = null;
                 UploadResult result = null;

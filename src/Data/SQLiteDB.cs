@@ -50,7 +50,7 @@ namespace SmartClipboardBRIVERIA.Data
 
         private void connectToDB()
         {
-            string dbFolderPath = System.IO.Path.Combine(App.AppDataFolder, "DB");
+            string dbFolderPath = App.SQLiteDBFolderPath;
             if (!System.IO.Directory.Exists(dbFolderPath))
             {
                 System.IO.Directory.CreateDirectory(dbFolderPath);
@@ -126,7 +126,7 @@ namespace SmartClipboardBRIVERIA.Data
             {
                 var guid = Guid.NewGuid().ToString();
                 var text = Application.Current.Resources["STRING_FIRST_USE"].ToString();
-                this.insert(text, string.Empty, guid, App.MacAddress, 0, string.Empty, DateTimeOffset.MaxValue.Ticks, DateTimeOffset.MaxValue.Ticks);
+                this.insert(text, string.Empty, guid, App.MacAddress, (int)DBStatus.NON_UPLOADED, string.Empty, DateTimeOffset.MaxValue.Ticks, DateTimeOffset.MaxValue.Ticks);
                 MainWindowMaster.save_text_to_App_folder(guid, text);
             }
         }

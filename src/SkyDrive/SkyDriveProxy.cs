@@ -655,13 +655,13 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                         foreach (SkyDriveItem skyDriveItem in fileList)
                         {
                             //check whether standard format
-                            if (Regex.IsMatch(skyDriveItem.Name, @"(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\w]+)") == true)
+                            if (Regex.IsMatch(skyDriveItem.Name, Constants.FilePattern2) == true)
                             {
                                 //regex pattern
-                                Match skyDriveItemRgx = Regex.Match(skyDriveItem.Name, @"(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\w]+)");
+                                Match skyDriveItemRgx = Regex.Match(skyDriveItem.Name, Constants.FilePattern2);
 
-                                var devicUniqueID = skyDriveItemRgx.Groups["DEVICE_UNIQUE_ID"].Value;
-                                var macAddress = skyDriveItemRgx.Groups["MAC_ADDRESS"].Value;
+                                var devicUniqueID = skyDriveItemRgx.Groups[Constants.UUID_Keyword].Value;
+                                var macAddress = skyDriveItemRgx.Groups[Constants.MAC_ADDRESS_Keyword].Value;
 
                                 if (itemKey.Key == devicUniqueID && itemKey.Value == macAddress)
                                 {                                    
@@ -728,16 +728,16 @@ namespace SmartClipboardBRIVERIA.SkyDrive
                 ct.ThrowIfCancellationRequested();
                 
                 //check whether standard format                
-                if (Regex.IsMatch(skyDriveItem.Name, @"(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\w]+)") == true)
+                if (Regex.IsMatch(skyDriveItem.Name, Constants.FilePattern2) == true)
                 {
                     //regex pattern
-                    Match skyDriveItemRgx = Regex.Match(skyDriveItem.Name, @"(?<DEVICE_UNIQUE_ID>[^_]+)_(?<OS_VERSION>[^_]+)_(?<MAC_ADDRESS>^(?:[0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}-){5}[0-9a-fA-F]{2}|(?:[0-9a-fA-F]{2}){5}[0-9a-fA-F]{2}).(?<Ext>[\w]+)");
+                    Match skyDriveItemRgx = Regex.Match(skyDriveItem.Name, Constants.FilePattern2);
 
-                   var devicUniqueID  = skyDriveItemRgx.Groups["DEVICE_UNIQUE_ID"].Value;
-                    var macAddress = skyDriveItemRgx.Groups["MAC_ADDRESS"].Value;
-                    var osVersion = skyDriveItemRgx.Groups["OS_VERSION"].Value;
+                   var devicUniqueID  = skyDriveItemRgx.Groups[Constants.UUID_Keyword].Value;
+                    var macAddress = skyDriveItemRgx.Groups[Constants.MAC_ADDRESS_Keyword].Value;
+                    var osVersion = skyDriveItemRgx.Groups[Constants.OSVERSION_keyword].Value;
 
-                    var ext = skyDriveItemRgx.Groups["Ext"].Value;
+                    var ext = skyDriveItemRgx.Groups[Constants.EXT_Keyword].Value;
 
                     //try get item from database
                     IDBProxy curDB = DBProvider.Instance(DBProvider.DBType.SQLite);
